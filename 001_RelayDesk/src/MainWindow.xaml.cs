@@ -469,6 +469,39 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// Lists the chats of the filtered, connected accounts, newest first, by the search text and
+    /// the unread filter. A notification-only chat counts as unread.
+    /// </summary>
+    private void UpdateInbox()
+    {
+        var search = SearchBox.Text.Trim();
+        var unreadOnly = UnreadOnly.IsChecked == true;
+        var translate = _store.State.TranslateAutomatically;
+        var target = TranslationTarget;
+        // A session without plan access is never Connected, so this also drops those accounts.
+        var sessions = FilteredSessions().Where(session => session.Account.State == AccountState.Connected).ToArray();
+        var items = sessions.SelectMany(session => session.Chats.Select(chat => new InboxItem(chat, session.Account,
+                translate ? _translation.GetTranslation(target, chat.InboxPreview ?? "") ?? chat.InboxPreview : chat.InboxPreview)))
+            .Where(item => (!unreadOnly || item.Chat.Unread > 0 || item.Chat.NotificationOnly)
+                && (search.Length == 0 || item.Chat.Title.Contains(search, StringComparison.CurrentCultureIgnoreCase)
+                    || item.Chat.InboxPreview?.Contains(search, StringComparison.CurrentCultureIgnoreCase) == true))
+            .OrderByDescending(item => Math.Max(item.Chat.Timestamp, item.Chat.NotificationTime?.ToUnixTimeMilliseconds() ?? 0))
+            .ToArray();
+        _shownChats = new(items);
+        ChatList.ItemsSource = _shownChats;
+        InboxCount.Text = items.Length == 1 ? "1 conversation" : $"{items.Length} conversations";
+        EarlierButton.IsEnabled = !_loadingEarlier && sessions.Any(session => session.HasEarlier);
+        EarlierLabel.Text = _loadingEarlier ? "Loading…" : "Load earlier";
+        EmptyInbox.Visibility = items.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        // The three cases follow EmptyActionClick: add an account, clear the filters, or open one.
+        (EmptyTitle.Text, EmptyHint.Text, EmptyActionLabel.Text) = _accounts.Count == 0
+            ? ("No accounts yet", "Add a WhatsApp or Telegram account to see its conversations here.", "Add account")
+            : search.Length > 0 || unreadOnly || AccountPicker.SelectedIndex > 0
+                ? ("No matching conversations", "No conversation matches the search and filters.", "Clear filters")
+                : ("No conversations to show", "Open an account to link it or to load its chats.", "Open account");
+    }
+
+    /// <summary>
     /// The plan limit is checked again after the dialog closes because the plan can change while
     /// the dialog is open. The default name is the first free "Account N": with "Account 1" and
     /// "Account 3" taken it suggests "Account 2".
@@ -485,7 +518,7 @@ public partial class MainWindow : Window
         while (NameInUse($"Account {number}"))
             number++;
         var dialog = new AccountDialog("Add account", "Name this account so you can identify it in the inbox.",
-            "Add account", $"Account {number}", NameInUse, showPlatform: true) { Owner = this };
+            "Add account", $"Account {number}", NameInUse, choosePlatform: true) { Owner = this };
         if (dialog.ShowDialog() != true)
             return;
         var record = new AccountRecord(Guid.NewGuid(), dialog.AccountName) { Platform = dialog.Platform };
@@ -866,3 +899,6 @@ public partial class MainWindow : Window
         WorkspaceNotice.Visibility = message is null ? Visibility.Collapsed : Visibility.Visible;
     }
 }
+
+internal sealed record AccountFilter(Guid? Id, string Label);
+internal sealed record InboxItem(WebChat Chat, Account Account, string DisplayPreview);

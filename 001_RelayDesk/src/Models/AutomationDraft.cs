@@ -6,9 +6,6 @@ using System.Windows.Media.Imaging;
 
 namespace RelayDesk.Models;
 
-internal sealed record AutoReplyConversation(string ChatId, string Title, AutoReplyMessage[] Messages);
-internal sealed record AutoReplyContact(string ChatId, string Title);
-
 internal sealed class Account : INotifyPropertyChanged
 {
     private string _name;
@@ -83,31 +80,3 @@ internal sealed class Account : INotifyPropertyChanged
     /// </summary>
     internal static string MakeInitials(string name) => string.Concat(name.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Take(2).Select(word => System.Globalization.StringInfo.GetNextTextElement(word).ToUpperInvariant()));
 }
-
-internal sealed record WebChat(
-    string Key,
-    string StableId,
-    int RowToken,
-    string Title,
-    string Preview,
-    string AvatarSource,
-    string TimeLabel,
-    double Timestamp,
-    int Unread,
-    int Offset,
-    bool IsServiceNotice = false)
-{
-    private string PreviousPreview { get; init; }
-    public string InboxPreview => PreviousPreview ?? Preview;
-
-    public WebChat PreservePreview(WebChat previous)
-    {
-        // A service notice keeps the preview of the earlier row with the same non-empty StableId;
-        // chaining through InboxPreview keeps the first preview across repeated notices.
-        return IsServiceNotice && previous is not null && StableId.Length > 0 && StableId == previous.StableId
-            ? this with { PreviousPreview = previous.InboxPreview } : this;
-    }
-}
-
-internal sealed record WebInbox(string State, WebChat[] Chats, int Top, int Viewport, int Bottom, string AccountAvatarSource);
-internal sealed record ChatPoint(double X, double Y);

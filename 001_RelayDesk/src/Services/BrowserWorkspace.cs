@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Web.WebView2.Core;
@@ -16,6 +17,16 @@ internal sealed class BrowserWorkspace
         this.dataFolder = dataFolder;
         // At most three views initialise at once.
         _startupSlots = new SemaphoreSlim(3);
+    }
+
+    /// <summary>
+    /// Creates the shared data folder before any view or profile deletion uses it. Views are
+    /// added to <paramref name="host"/> later, by the sessions.
+    /// </summary>
+    public Task PrepareAsync(Grid host)
+    {
+        Directory.CreateDirectory(dataFolder);
+        return Task.CompletedTask;
     }
 
     public async Task InitializeAsync(WebViewElement view, Guid accountId)

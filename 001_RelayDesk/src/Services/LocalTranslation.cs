@@ -303,6 +303,15 @@ internal sealed class LocalTranslation : IDisposable
             : (await TranslateReplyAsync(source, target, original, cancellation) is { Text: { Length: > 0 and <= MaxTextLength } translated } ? translated : null);
     }
 
+    /// <summary>Translates a composer draft of chat <paramref name="chatId"/> into the language its
+    /// recent messages are written in. Null when that language can't be told.</summary>
+    public async Task<ReplyTranslation?> TranslateAsync(TranslationLanguage source, string draft,
+        IEnumerable<string>? recent, CancellationToken cancellation, string? chatId)
+    {
+        var target = await SuggestReplyLanguageAsync(recent ?? [], cancellation);
+        return target is null ? null : await TranslateReplyAsync(source, target, draft, cancellation);
+    }
+
     /// <summary>Translates an agent's reply into the target language before it is sent.</summary>
     public async Task<ReplyTranslation?> TranslateReplyAsync(TranslationLanguage source,
         TranslationLanguage target, string text, CancellationToken cancellation)

@@ -44,6 +44,9 @@ internal static class MessagingPlatforms
         platform.MatchesOrigin(url)
         && (platform != MessagingPlatform.Telegram || new Uri(url).AbsolutePath is ("/k" or "/k/"));
 
+    /// <summary>Whether the page at <paramref name="url"/> may talk to the app's inline reply bridge: only the web client itself.</summary>
+    public static bool AllowsNativeBridge(this MessagingPlatform platform, string url) => platform.IsWebClient(url);
+
     /// <summary>Where to revoke device access, named for the connected client rather than the phone.</summary>
     public static string DeviceSettings(this MessagingPlatform platform) => platform == MessagingPlatform.Telegram
         ? "Telegram → Settings → Devices"

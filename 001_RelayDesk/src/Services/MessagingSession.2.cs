@@ -937,34 +937,6 @@ internal sealed class MessagingSession : IDisposable
 
 	public Task<bool> ClearTranslationsAsync() => ExecuteAsync<bool>("clearTranslations()");
 
-	/// <summary>
-	/// Every page call goes through here. It returns default without touching the page when
-	/// disposed, not ready or without a core, and each script call is limited to three seconds,
-	/// after which WaitAsync throws TimeoutException to the caller.
-	/// </summary>
-	private async Task<T?> ExecuteAsync<T>(string command, bool awaitPromise = false)
-	{
-		if (_disposed || !_pageReady || _view.CoreWebView2 is not { } core) return default;
-		long navigation = _navigationId;
-		// With awaitPromise the command is wrapped in an async arrow function, so
-		// ExecuteScriptAsync waits for a returned promise and yields its settled value instead of
-		// an empty object.
-		string result = await core.ExecuteScriptAsync(awaitPromise
-			? $"(async () => ({command}))()" : command).WaitAsync(TimeSpan.FromSeconds(3));
-		// A newer page navigation owns the WebView by the time a long read returns.
-		if (_disposed || !_pageReady || navigation != _navigationId)
-			return default;
-		// A whitespace or "null" result maps to default, so reference and nullable results come
-		// back as null and bool results as false.
-		if (string.IsNullOrWhiteSpace(result) || result == "null") return default;
-		using JsonDocument document = JsonDocument.Parse(result);
-		// A JSON string root is unwrapped with GetString for string results. Every other shape is
-		// deserialized with the web defaults.
-		return typeof(T) == typeof(string) && document.RootElement.ValueKind == JsonValueKind.String
-			? (T?)(object?)document.RootElement.GetString()
-			: document.RootElement.Deserialize<T>(JsonOptions);
-	}
-
 	private void Apply(WebInbox? inbox)
 	{
 		if (_disposed || !_pageReady) return;

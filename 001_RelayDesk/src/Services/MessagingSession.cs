@@ -547,6 +547,59 @@ internal sealed partial class MessagingSession : IDisposable
     private bool CanOpenAutoReplyChat => _active && _host.IsVisible
         && Window.GetWindow(_host) is { WindowState: not WindowState.Minimized };
 
+    /// <summary>
+    /// Answers at most one message per pass: the open conversation's first, else a chat the rules
+    /// still owe a reply, opened when CanOpenAutoReplyChat allows. The reply is written as a draft,
+    /// sent by a click on the send button, and recorded once the page reports the outcome.
+    /// </summary>
+    private async Task RefreshAutoReplyAsync(WebInbox inbox)
+    {
+        var activation = _activationId;
+        var navigation = _navigationId;
+        // Turning every rule off stops a reply part-way.
+        bool Current() => !_disposed && _pageReady && _activationId == activation
+            && _navigationId == navigation && _autoReply.HasRules;
+        try
+        {
+            var conversation = await ExecuteAsync<AutoReplyConversation>("autoReplyConversation()");
+            if (!Current())
+                return;
+            var message = _autoReply.Observe(conversation);
+            if (message == null && CanOpenAutoReplyChat
+                && _autoReply.NextChat(inbox.Chats ?? [], conversation?.ChatId) is { } chat)
+            {
+                conversation = await OpenForAutoReplyAsync(chat, () => Current() && CanOpenAutoReplyChat, chat.Unread > 0);
+                if (!Current())
+                    return;
+                message = _autoReply.Observe(conversation);
+            }
+            if (message == null || _autoReply.OptionsFor(message.ChatId) is not { } options)
+                return;
+            // Null means the text is still being composed; a later pass with an equal plan picks it up.
+            var text = PrepareAutoReplyText(new AutoReplyTextPlan(
+                message, options, _replyLanguage(), _workspace.GetReplyLanguage(Account.Id, message.ChatId)));
+            if (text == null || !Current() || _view.CoreWebView2 is not { } core)
+                return;
+            var token = JsonSerializer.Serialize(Guid.NewGuid().ToString("N"));
+            if (!await ExecuteAsync<bool>(
+                    $"autoReplyDraft({JsonSerializer.Serialize(message.ChatId)}, {JsonSerializer.Serialize(text)}, {token})")
+                || !Current())
+                return;
+            var point = await FindAutoReplySendPointAsync(token, Current);
+            if (point == null || !Current())
+                return;
+            await DispatchClickAsync(core, point);
+            // Only "failed" means the draft was not sent; an unknown outcome counts as sent, so
+            // the same message is never answered twice.
+            var status = await WaitForAutoReplySubmissionAsync(token, navigation);
+            _autoReply.Handled(message, replied: status != "failed");
+            CancelAutoReplyText();
+        }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException)
+        {
+        }
+    }
+
     private async Task<ChatPoint> FindAutoReplySendPointAsync(string token, Func<bool> canSend)
     {
         // Polls up to 18 times, 140 ms apart. A point is returned only for "ready" with finite
@@ -966,7 +1019,7 @@ internal sealed partial class MessagingSession : IDisposable
         // the previous page before showing Opening.
         _navigationId++;
         ResetAutoReply();
-        _reply?.Reset(clear: false);
+        _reply?.Reset(dismissPanel: false);
         _webNavigationId = e.NavigationId;
         _navigationStarted = DateTimeOffset.UtcNow;
         _retryAt = null;
@@ -1104,6 +1157,34 @@ internal sealed partial class MessagingSession : IDisposable
     public Task<bool> ClearTranslationsAsync()
     {
         return ExecuteAsync<bool>("clearTranslations()");
+    }
+
+    /// <summary>
+    /// Every page call goes through here. It returns default without touching the page when
+    /// disposed, not ready or without a core, and each script call is limited to three seconds,
+    /// after which WaitAsync throws TimeoutException to the caller.
+    /// </summary>
+    private async Task<T?> ExecuteAsync<T>(string command, bool awaitPromise = false)
+    {
+        if (_disposed || !_pageReady || _view.CoreWebView2 is not { } core) return default;
+        long navigation = _navigationId;
+        // With awaitPromise the command is wrapped in an async arrow function, so
+        // ExecuteScriptAsync waits for a returned promise and yields its settled value instead of
+        // an empty object.
+        string result = await core.ExecuteScriptAsync(awaitPromise
+            ? $"(async () => ({command}))()" : command).WaitAsync(TimeSpan.FromSeconds(3));
+        // A newer page navigation owns the WebView by the time a long read returns.
+        if (_disposed || !_pageReady || navigation != _navigationId)
+            return default;
+        // A whitespace or "null" result maps to default, so reference and nullable results come
+        // back as null and bool results as false.
+        if (string.IsNullOrWhiteSpace(result) || result == "null") return default;
+        using JsonDocument document = JsonDocument.Parse(result);
+        // A JSON string root is unwrapped with GetString for string results. Every other shape is
+        // deserialized with the web defaults.
+        return typeof(T) == typeof(string) && document.RootElement.ValueKind == JsonValueKind.String
+            ? (T?)(object?)document.RootElement.GetString()
+            : document.RootElement.Deserialize<T>(JsonOptions);
     }
 
     private void Apply(WebInbox inbox)
@@ -1247,7 +1328,7 @@ internal sealed partial class MessagingSession : IDisposable
         // Failing hides the view through SetState, because Error is then set.
         _pageReady = false;
         ResetAutoReply();
-        _reply?.Reset(clear: false);
+        _reply?.Reset(dismissPanel: false);
         ClearInbox();
         SetState(AccountState.Unavailable, message);
     }

@@ -222,3 +222,9 @@ internal sealed partial class WindowsUpdates : IDisposable
     [GeneratedRegex(@"\A[0-9a-fA-F]{64}\z", RegexOptions.CultureInvariant)]
     private static partial Regex Digest();
 }
+
+/// <summary>A verified catalog entry; the installer is published under the root as FileName.</summary>
+internal sealed record UpdateRelease(Version Version, string[] Changes, int Size, string Sha256)
+{
+    public string FileName => $"ZALDEREN-Multi-Accounts-Setup-{Version.ToString(3)}.exe";
+}
