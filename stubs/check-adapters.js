@@ -10,7 +10,8 @@ const services = path.join(__dirname, '..', '001_RelayDesk', 'src', 'Services');
 const adapter = ['AutoReplyComposer.js', 'WhatsAppInbox.js', 'InlineReply.js', 'NotificationRoutes.js']
   .map(file => fs.readFileSync(path.join(services, file), 'utf8')).join('\n');
 const dom = new JSDOM(fs.readFileSync(path.join(__dirname, 'web-client.html'), 'utf8'), { runScripts: 'outside-only' });
-// jsdom has no editing commands; returning false takes the adapters' plain-text fallback.
+// jsdom has no editing commands or scrolling; returning false takes the adapters' plain-text fallback.
+dom.window.Element.prototype.scrollIntoView = () => {};
 dom.window.document.execCommand = () => false;
 dom.window.eval(adapter);
 const page = code => JSON.parse(JSON.stringify(dom.window.eval(code)));
