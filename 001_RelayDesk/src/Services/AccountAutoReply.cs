@@ -75,7 +75,7 @@ internal sealed class AccountAutoReply
     {
         if (conversation?.Messages is null || ChatIdentity.DirectContact(conversation.ChatId) is not { } contact)
             return null;
-        var messages = conversation.Messages.Where(message => !string.IsNullOrEmpty(message?.Id)).ToArray();
+        var messages = Messages(conversation);
         var announced = conversation.Title is not null && _notified.Remove(conversation.Title);
         if (!_seen.TryGetValue(contact, out var seen))
         {
@@ -151,6 +151,10 @@ internal sealed class AccountAutoReply
     private static string MessageKey(Incoming message) =>
         ChatIdentity.Fingerprint(ChatIdentity.DirectContact(message.ChatId) + "\n" + message.Id);
 
+    /// <summary>The messages that carry an id; others can't be told apart and are skipped.</summary>
+    private static AutoReplyMessage[] Messages(AutoReplyConversation conversation) =>
+        (conversation.Messages ?? []).Where(message => !string.IsNullOrEmpty(message?.Id)).ToArray();
+
     private static HashSet<string> Ids(AutoReplyConversation conversation) =>
-        (conversation.Messages ?? []).Where(message => !string.IsNullOrEmpty(message?.Id)).Select(message => message.Id).ToHashSet(StringComparer.Ordinal);
+        Messages(conversation).Select(message => message.Id).ToHashSet(StringComparer.Ordinal);
 }
