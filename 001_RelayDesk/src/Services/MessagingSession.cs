@@ -1168,11 +1168,21 @@ internal sealed partial class MessagingSession : IDisposable
     {
         if (_disposed || !_pageReady || _view.CoreWebView2 is not { } core) return default;
         long navigation = _navigationId;
-        // With awaitPromise the command is wrapped in an async arrow function, so
-        // ExecuteScriptAsync waits for a returned promise and yields its settled value instead of
-        // an empty object.
-        string result = await core.ExecuteScriptAsync(awaitPromise
-            ? $"(async () => ({command}))()" : command).WaitAsync(TimeSpan.FromSeconds(3));
+        // ExecuteScriptAsync serialises a returned promise as an empty object, so with awaitPromise
+        // the command goes to DevTools Runtime.evaluate, which waits for the promise and returns
+        // its settled value as result.value. A thrown error or an undefined value reads as null.
+        string result;
+        if (awaitPromise)
+        {
+            var arguments = JsonSerializer.Serialize(new { expression = command, awaitPromise = true, returnByValue = true });
+            using JsonDocument answer = JsonDocument.Parse(await core
+                .CallDevToolsProtocolMethodAsync("Runtime.evaluate", arguments).WaitAsync(TimeSpan.FromSeconds(3)));
+            result = !answer.RootElement.TryGetProperty("exceptionDetails", out _)
+                && answer.RootElement.TryGetProperty("result", out var evaluated)
+                && evaluated.TryGetProperty("value", out var value) ? value.GetRawText() : "null";
+        }
+        else
+            result = await core.ExecuteScriptAsync(command).WaitAsync(TimeSpan.FromSeconds(3));
         // A newer page navigation owns the WebView by the time a long read returns.
         if (_disposed || !_pageReady || navigation != _navigationId)
             return default;
