@@ -149,7 +149,8 @@ public partial class MainWindow : Window
             foreach (var id in _store.State.ProfilesToRemove)
                 await RemoveLocalProfileAsync(id);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException
+            or System.Runtime.InteropServices.COMException or WebView2RuntimeNotFoundException)
         {
             ShowSaveError(ex);
         }

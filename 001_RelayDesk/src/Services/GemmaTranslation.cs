@@ -29,6 +29,8 @@ internal sealed class GemmaTranslation : IDisposable
     static readonly Regex Contact = new("https?://[^\\s<>\"']+|[\\w.+-]+@[\\w.-]+\\.[A-Za-z]{2,}", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     static readonly Regex DutchHalfHour = new(@"\bom half (een|twee|drie|vier|vijf|zes|zeven|acht|negen|tien|elf|twaalf)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     static readonly string[] Hours = ["een", "twee", "drie", "vier", "vijf", "zes", "zeven", "acht", "negen", "tien", "elf", "twaalf"];
+    // One start runs at a time, so overlapping calls never extract or launch twice.
+    readonly SemaphoreSlim _starting = new(1, 1);
     Process? _process;
     Uri? _uri;
     string? _key;
@@ -84,7 +86,8 @@ internal sealed class GemmaTranslation : IDisposable
         if (_closed) return null;
         try
         {
-            await StartAsync(cancellation);
+            await _starting.WaitAsync(cancellation);
+            try { await StartAsync(cancellation); } finally { _starting.Release(); }
             cancellation.ThrowIfCancellationRequested();
             var body = new
             {
@@ -96,6 +99,8 @@ internal sealed class GemmaTranslation : IDisposable
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
             timeout.CancelAfter(TimeSpan.FromSeconds(115));
             using var response = await SendAsync(HttpMethod.Post, "/v1/chat/completions", JsonContent.Create(body), timeout.Token);
+            // A rejected request, such as one beyond the context, leaves the server running.
+            if ((int)response.StatusCode is >= 400 and < 500) return null;
             response.EnsureSuccessStatusCode();
             using var document = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(timeout.Token), cancellationToken: timeout.Token);
             var choice = document.RootElement.GetProperty("choices")[0];

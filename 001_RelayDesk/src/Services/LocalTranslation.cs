@@ -236,9 +236,11 @@ internal sealed class LocalTranslation : IDisposable
             }
             if (!PauseAutomaticTranslation && multilingual.Count > 0)
             {
-                var translations = await TranslateMultilingualAsync(target, multilingual, cancellation);
+                // No usable reply is a failure, so the batch is retried rather than stored untranslated.
+                var translations = await TranslateMultilingualAsync(target, multilingual, cancellation)
+                    ?? throw new IOException("The local translator returned no usable result.");
                 for (var index = 0; index < multilingual.Count; index++)
-                    Store(target, multilingual[index], translations?[index]);
+                    Store(target, multilingual[index], translations[index]);
             }
             if (Error is not null) { Error = null; Changed?.Invoke(); }
         }
