@@ -426,6 +426,10 @@ internal sealed partial class MessagingSession : IDisposable
                 ? contact
                 : null;
         }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException)
+        {
+            return null;
+        }
         finally
         {
             _commands.Release();
@@ -454,6 +458,10 @@ internal sealed partial class MessagingSession : IDisposable
                 CancelAutoReplyText();
             }
             return true;
+        }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException)
+        {
+            return false;
         }
         finally
         {
@@ -533,6 +541,10 @@ internal sealed partial class MessagingSession : IDisposable
             // rules.
             if (inbox?.State == "connected" && _autoReply.HasRules)
                 await RefreshAutoReplyAsync(inbox);
+        }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException)
+        {
+            // A page that fails or answers late is read again at the next poll.
         }
         finally
         {
@@ -805,6 +817,9 @@ internal sealed partial class MessagingSession : IDisposable
                 if (!_active)
                     await ExecuteAsync<bool>($"scroll({original.Top})");
             }
+        }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException)
+        {
         }
         finally
         {
