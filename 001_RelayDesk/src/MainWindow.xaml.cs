@@ -336,10 +336,7 @@ public partial class MainWindow : Window
             session.DismissReply();
         UpdateTranslationSummary();
         UpdateInbox();
-        // A page that fails or answers late keeps its old translations; the new pass still starts.
-        try { await Task.WhenAll(_sessions.Values.Select(session => session.ClearTranslationsAsync())); }
-        catch (Exception ex) when (ex is TimeoutException or InvalidOperationException
-            or System.Runtime.InteropServices.COMException or ArgumentException) { }
+        await Task.WhenAll(_sessions.Values.Select(session => session.ClearTranslationsAsync()));
         RefreshTranslationsAsync();
     }
 

@@ -1169,9 +1169,11 @@ internal sealed partial class MessagingSession : IDisposable
             $"showTranslations({JsonSerializer.Serialize(language)}, {JsonSerializer.Serialize(translations, JsonOptions)})");
     }
 
-    public Task<bool> ClearTranslationsAsync()
+    public async Task<bool> ClearTranslationsAsync()
     {
-        return ExecuteAsync<bool>("clearTranslations()");
+        // A page that fails or answers late keeps its old translations.
+        try { return await ExecuteAsync<bool>("clearTranslations()"); }
+        catch (Exception exception) when (IsBrowserError(exception) || exception is TimeoutException) { return false; }
     }
 
     /// <summary>
