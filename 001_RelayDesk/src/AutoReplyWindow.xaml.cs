@@ -12,7 +12,7 @@ public partial class AutoReplyWindow
         // Index 1 is the "Once per contact" item in the XAML, so this mapping must follow the item
         // order.
         FrequencyPicker.SelectedIndex = options.Mode == AutoReplyMode.OncePerContact ? 1 : 0;
-        MessageInput.MaxLength = 12000;
+        MessageInput.MaxLength = AutoReplyOptions.MaxMessageLength;
         MessageInput.Text = options.Message;
         if (contactName is not null)
         {

@@ -32,7 +32,7 @@ public partial class PlanWindow : Window
             !_license.BillingAvailable ? "Subscriptions are unavailable in this build." :
             _license.Pending ? "Finish Stripe Checkout. The Pro plan activates after Stripe confirms payment." :
             _license.IsPro ? "Your subscription is active. Manage billing or cancel through Stripe." :
-            _accounts >= 2 ? "Your saved accounts are kept. To add another account, choose Pro." :
+            _accounts >= AccountPlan.FreeLimit ? "Your saved accounts are kept. To add another account, choose Pro." :
             "Stripe Checkout opens in your web browser.");
     }
 

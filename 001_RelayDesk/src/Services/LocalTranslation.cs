@@ -61,7 +61,7 @@ internal sealed class LocalTranslation : IDisposable
             Path.Combine(_folder, ThaiFolder, ThaiWeights));
         var assembly = typeof(LocalTranslation).Assembly;
         CanInstall = assembly.GetManifestResourceInfo(RuntimeResource) is not null
-            && assembly.GetManifestResourceInfo("RelayDesk.Translation.ThaiRuntime") is not null;
+            && assembly.GetManifestResourceInfo(GemmaTranslation.RuntimeResource) is not null;
         // Existing model files are accepted by size only. Hashes are compared only during
         // download.
         IsInstalled = CanInstall && Models.All(package => package.Files.All(file => HasFile(Path.Combine(_folder, package.Folder), file)));
@@ -491,7 +491,7 @@ internal sealed class LocalTranslation : IDisposable
         {
             using var stream = assembly.GetManifestResourceStream(RuntimeResource)
                 ?? throw new IOException("The local translation runtime was not bundled.");
-            using var archive = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Read);
+            using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
             archive.ExtractToDirectory(_runtimeFolder, overwriteFiles: true);
             File.WriteAllText(marker, "python 3.14 / CTranslate2 4.9.2 / py3langid 0.4.0");
         }

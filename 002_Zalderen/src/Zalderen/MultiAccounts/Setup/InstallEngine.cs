@@ -19,7 +19,7 @@ internal sealed class InstallEngine
     internal const string Website = "https://www.contoso.example/";
     internal const string AppFile = "RelayDesk.exe";
     private const string Uninstaller = "Uninstall ZALDEREN Multi Accounts.exe";
-    private const string Marker = "zalderen-install.ini";
+    internal const string Marker = "zalderen-install.ini";
     private const string Shortcut = Product + ".lnk";
     private const string Registration = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ZALDERENMultiAccounts";
     private const string WebViewClient = @"SOFTWARE\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";

@@ -299,8 +299,8 @@ namespace Zalderen.MultiAccounts.Setup
                         // holding the marker, is used as is.
                         InstallPath.Text =
                             Directory.EnumerateFileSystemEntries(selected).Any() &&
-                            !File.Exists(Path.Combine(selected, "zalderen-install.ini"))
-                            ? Path.Combine(selected, "ZALDEREN Multi Accounts")
+                            !File.Exists(Path.Combine(selected, InstallEngine.Marker))
+                            ? Path.Combine(selected, InstallEngine.Product)
                             : selected;
                     }
                     catch (Exception ex) when (
@@ -358,7 +358,7 @@ namespace Zalderen.MultiAccounts.Setup
                         return current.HasExited ||
                             string.Equals(
                                 current.MainModule?.FileName,
-                                Path.Combine(directory, "RelayDesk.exe"),
+                                Path.Combine(directory, InstallEngine.AppFile),
                                 StringComparison.OrdinalIgnoreCase) &&
                                 current.WaitForExit(30_000);
                     }
@@ -471,7 +471,7 @@ namespace Zalderen.MultiAccounts.Setup
             try
             {
                 var startInfo = new ProcessStartInfo(
-                    Path.Combine(_installedPath, "RelayDesk.exe"))
+                    Path.Combine(_installedPath, InstallEngine.AppFile))
                 {
                     WorkingDirectory = _installedPath,
                     UseShellExecute = true
