@@ -27,13 +27,13 @@ public partial class AutoReplyWindow
 
     /// <summary>
     /// Contact mode collapses the frequency editor, so the result is then always
-    /// AutoReplyMode.Always, whatever the picker holds.
+    /// AutoReplyMode.EveryMessage, whatever the picker holds.
     /// </summary>
     internal AutoReplyOptions Options => new(
         EnabledCheck.IsChecked == true,
         FrequencyEditor.Visibility == System.Windows.Visibility.Visible && FrequencyPicker.SelectedIndex == 1
             ? AutoReplyMode.OncePerContact
-            : AutoReplyMode.Always,
+            : AutoReplyMode.EveryMessage,
         MessageInput.Text.Trim());
 
     private void SaveClick(object sender, System.Windows.RoutedEventArgs e)

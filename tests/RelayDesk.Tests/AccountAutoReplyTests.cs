@@ -62,7 +62,7 @@ public sealed class AccountAutoReplyTests : IDisposable
     {
         SetAccount(AutoReplyMode.OncePerContact);
         var rules = new AccountAutoReply(_store, _id);
-        var contact = new AutoReplyOptions(true, AutoReplyMode.Always, "Call me tomorrow.");
+        var contact = new AutoReplyOptions(true, AutoReplyMode.EveryMessage, "Call me tomorrow.");
         _store.SetContactAutoReply(_id, Contact, contact);
         Assert.Equal(contact, rules.OptionsFor(Contact));
 

@@ -51,7 +51,7 @@ public class WorkspaceStoreTests
         using var store = new WorkspaceStore(folder.Path);
         var id = Guid.NewGuid();
         store.Save(store.State with { Accounts = [new AccountRecord(id, "Sales")] });
-        var options = new AutoReplyOptions(true, AutoReplyMode.Always, "Back soon");
+        var options = new AutoReplyOptions(true, AutoReplyMode.EveryMessage, "Back soon");
 
         Assert.False(store.SetContactAutoReply(id, "15551234@c.us", options with { Mode = AutoReplyMode.OncePerContact }));
         Assert.False(store.SetContactAutoReply(id, "group-1@g.us", options));

@@ -5,8 +5,7 @@ internal enum MessagingPlatform { WhatsApp, Telegram }
 
 internal enum AccountState { Opening, LinkRequired, Connected, CheckService, PlanRequired, Unavailable }
 
-/// <summary>Always is the contact dialog's name for EveryMessage; both are one value.</summary>
-internal enum AutoReplyMode { EveryMessage, OncePerContact, Always = EveryMessage }
+internal enum AutoReplyMode { EveryMessage, OncePerContact }
 
 internal sealed record WebMessage(string Token, string Text);
 internal sealed record WebTranslation(string Token, string Text, string Translation);
