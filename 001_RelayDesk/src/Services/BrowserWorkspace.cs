@@ -8,13 +8,13 @@ namespace RelayDesk.Services;
 
 internal sealed class BrowserWorkspace
 {
-    private readonly string dataFolder;
+    private readonly string _dataFolder;
     private readonly SemaphoreSlim _startupSlots;
     private Task<CoreWebView2Environment>? _environment;
 
     public BrowserWorkspace(string dataFolder)
     {
-        this.dataFolder = dataFolder;
+        _dataFolder = dataFolder;
         // At most three views initialise at once.
         _startupSlots = new SemaphoreSlim(3);
     }
@@ -25,7 +25,7 @@ internal sealed class BrowserWorkspace
     /// </summary>
     public Task PrepareAsync(Grid host)
     {
-        Directory.CreateDirectory(dataFolder);
+        Directory.CreateDirectory(_dataFolder);
         return Task.CompletedTask;
     }
 
@@ -36,7 +36,7 @@ internal sealed class BrowserWorkspace
         {
             // All accounts share one environment and data folder, and each has its own named
             // profile inside it.
-            _environment ??= CoreWebView2Environment.CreateAsync(userDataFolder: dataFolder);
+            _environment ??= CoreWebView2Environment.CreateAsync(userDataFolder: _dataFolder);
             var environment = await _environment;
             var options = environment.CreateCoreWebView2ControllerOptions();
             // The N format gives 32 hex digits without hyphens, so each account keeps a stable

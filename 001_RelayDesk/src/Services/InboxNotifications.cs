@@ -34,7 +34,8 @@ sealed class InboxNotifications
             && (existing.Sequence >= sequence || message.Route?.MessageId is { } routeId
                 && existing.Message.Route?.MessageId == routeId))
             return false;
-        _latest[identity] = new(message, title, preview, chatId, received, sequence) { Confirmed = message.Chat is { } chat && HasCaughtUp(new(message, title, preview, chatId, received, sequence), chat) };
+        var entry = new Entry(message, title, preview, chatId, received, sequence);
+        _latest[identity] = entry with { Confirmed = message.Chat is { } chat && HasCaughtUp(entry, chat) };
         // Past 64 entries, the entry with the lowest sequence is evicted.
         if (_latest.Count > HistoryLimit)
             _latest.Remove(_latest.MinBy(item => item.Value.Sequence).Key);
