@@ -370,26 +370,26 @@ public partial class MainWindow : Window
         _switching = true;
         try
         {
-        if (!ReferenceEquals(_active, session))
-            SetNotice(null);
-        _active?.SetActive(false);
-        _active = session;
-        InboxButton.Tag = session is null ? "Selected" : null;
-        WorkspaceAvatar.Content = session?.Account;
-        WorkspaceAvatar.Visibility = session is null ? Visibility.Collapsed : Visibility.Visible;
-        AccountList.SelectedItem = session?.Account;
-        InboxPane.Visibility = session is null ? Visibility.Visible : Visibility.Collapsed;
-        AccountActions.Visibility = session is null ? Visibility.Collapsed : Visibility.Visible;
-        if (session is not null)
-        {
-            session.SetActive(true);
-            AccountList.ScrollIntoView(session.Account);
-            _ = session.StartAsync();
-        }
+            if (!ReferenceEquals(_active, session))
+                SetNotice(null);
+            _active?.SetActive(false);
+            _active = session;
+            InboxButton.Tag = session is null ? "Selected" : null;
+            WorkspaceAvatar.Content = session?.Account;
+            WorkspaceAvatar.Visibility = session is null ? Visibility.Collapsed : Visibility.Visible;
+            AccountList.SelectedItem = session?.Account;
+            InboxPane.Visibility = session is null ? Visibility.Visible : Visibility.Collapsed;
+            AccountActions.Visibility = session is null ? Visibility.Collapsed : Visibility.Visible;
+            if (session is not null)
+            {
+                session.SetActive(true);
+                AccountList.ScrollIntoView(session.Account);
+                _ = session.StartAsync();
+            }
 
-        UpdateHeader();
-        if (session is null)
-            UpdateInbox();
+            UpdateHeader();
+            if (session is null)
+                UpdateInbox();
         }
         finally
         {

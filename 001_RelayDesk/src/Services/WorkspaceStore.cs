@@ -45,28 +45,28 @@ internal sealed class WorkspaceStore : IDisposable
         }
         try
         {
-        // A missing file starts an empty workspace; a file holding JSON null deserializes to null
-        // and is rejected.
-        State = File.Exists(_settingsFile)
-            ? JsonSerializer.Deserialize<WorkspaceState>(File.ReadAllText(_settingsFile), JsonOptions)
-              ?? throw new JsonException("The workspace file is empty.")
-            : new WorkspaceState(Array.Empty<AccountRecord>(), Array.Empty<Guid>(), true, true, "en",
-                Array.Empty<Guid>());
-        // Deserialization can hand back nulls or duplicate ids that break every lookup;
-        // refuse such a file instead of half-running.
-        if (State.Accounts is null || State.ProfilesToRemove is null
-            || State.Accounts.Any(account => account is null || account.Id == Guid.Empty
-                                             || string.IsNullOrWhiteSpace(account.Name)
-                                             || !Enum.IsDefined(account.Platform))
-            || State.Accounts.Select(account => account.Id).Distinct().Count() != State.Accounts.Length
-            || State.Accounts.Any(account => State.ProfilesToRemove.Contains(account.Id)))
-        {
-            throw new JsonException("The workspace file contains invalid accounts.\n" + _settingsFile);
-        }
-        // When this list is absent, every loaded account is placed in it and the file is rewritten
-        // once, so later loads skip this step.
-        if (State.ExistingAccountAccess is null)
-            Save(State with { ExistingAccountAccess = State.Accounts.Select(account => account.Id).ToArray() });
+            // A missing file starts an empty workspace; a file holding JSON null deserializes to null
+            // and is rejected.
+            State = File.Exists(_settingsFile)
+                ? JsonSerializer.Deserialize<WorkspaceState>(File.ReadAllText(_settingsFile), JsonOptions)
+                  ?? throw new JsonException("The workspace file is empty.")
+                : new WorkspaceState(Array.Empty<AccountRecord>(), Array.Empty<Guid>(), true, true, "en",
+                    Array.Empty<Guid>());
+            // Deserialization can hand back nulls or duplicate ids that break every lookup;
+            // refuse such a file instead of half-running.
+            if (State.Accounts is null || State.ProfilesToRemove is null
+                || State.Accounts.Any(account => account is null || account.Id == Guid.Empty
+                                                 || string.IsNullOrWhiteSpace(account.Name)
+                                                 || !Enum.IsDefined(account.Platform))
+                || State.Accounts.Select(account => account.Id).Distinct().Count() != State.Accounts.Length
+                || State.Accounts.Any(account => State.ProfilesToRemove.Contains(account.Id)))
+            {
+                throw new JsonException("The workspace file contains invalid accounts.\n" + _settingsFile);
+            }
+            // When this list is absent, every loaded account is placed in it and the file is rewritten
+            // once, so later loads skip this step.
+            if (State.ExistingAccountAccess is null)
+                Save(State with { ExistingAccountAccess = State.Accounts.Select(account => account.Id).ToArray() });
         }
         catch
         {
