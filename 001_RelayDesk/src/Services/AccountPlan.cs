@@ -1,5 +1,3 @@
-using RelayDesk.Models;
-
 namespace RelayDesk.Services;
 
 internal static class AccountPlan

@@ -8,10 +8,8 @@
  * before each await, so results from a reloaded page or a deactivated session are dropped. The
  * _commands gate serializes commands against the page.
  */
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;

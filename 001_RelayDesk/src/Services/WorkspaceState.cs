@@ -1,6 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text.Json;
 using RelayDesk.Models;
 
 namespace RelayDesk.Services;
